@@ -249,13 +249,13 @@ namespace CloudProcessor2
         private void CompletedWithError(Exception ex, string message)
         {
                 _running--;
-            _failedMessagesCount++;
+            Interlocked.Increment(ref _failedMessagesCount);
             _myLog.WriteEntry(Utility.UnwindNestedExceptions(ex), EventLogEntryType.Error);
         }
 
         private void process_Completed()
         {
-            _successfulMessagesCount++;
+            Interlocked.Increment(ref _successfulMessagesCount);
             _running--;
         }
 

@@ -30,7 +30,7 @@ namespace CloudProcessor2
             // 
             // serviceInstaller1
             // 
-            this.serviceInstaller1.DisplayName = "nChannel Cloud Processor2";
+            this.serviceInstaller1.DisplayName = "nChannel Cloud Processor 2";
             this.serviceInstaller1.ServiceName = "CloudProcessor2";
             // 
             // ProjectInstaller
