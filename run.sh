@@ -6,6 +6,7 @@
 # The service stops on Ctrl+C or SIGTERM; its event log entries land under run/eventlog/.
 set -euo pipefail
 cd "$(dirname "$0")"
+[[ "${1:-}" =~ ^(test|start)$ ]] || { sed -n '2,6s/^# //p' "$0"; exit 2; }
 command -v mono-service >/dev/null || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel mono-4.0-service; }
 [ -x node_modules/.bin/azurite-queue ] || npm install --no-save azurite@3.35.0
 mkdir -p run
@@ -30,6 +31,4 @@ case "${1:-}" in
     MONO_EVENTLOG_TYPE=local:$PWD/run/eventlog mono-service --no-daemon -l:run/service.lock run/service/CloudProcessor2.exe & service=$!
     trap 'kill -TERM $service' INT TERM
     wait $service || wait $service ;;
-  *)
-    sed -n '2,6s/^# //p' "$0"; exit 2 ;;
 esac
