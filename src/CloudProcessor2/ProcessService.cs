@@ -51,6 +51,7 @@ namespace CloudProcessor2
 
         protected override void OnStart(string[] args)
         {
+            _myLog.Source = "Cloud Processor 2";
             _run = true;
             _successfulMessagesCount = 0;
             _failedMessagesCount = 0;
@@ -66,7 +67,7 @@ namespace CloudProcessor2
             try
             {
                 _maxRunning = Environment.ProcessorCount*
-                              Convert.ToInt32(ConfigurationManager.AppSettings["MaxRunningPerCore"]);
+                              int.Parse(ConfigurationManager.AppSettings["MaxRunningPerCore"]);
             }
             catch (Exception)
             {
@@ -75,7 +76,7 @@ namespace CloudProcessor2
 
             try
             {
-                _maximumWait = Convert.ToInt32(ConfigurationManager.AppSettings["WaitMaximum"]);
+                _maximumWait = int.Parse(ConfigurationManager.AppSettings["WaitMaximum"]);
             }
             catch (Exception)
             {
@@ -84,7 +85,7 @@ namespace CloudProcessor2
 
             try
             {
-                _minimumWait = Convert.ToInt32(ConfigurationManager.AppSettings["WaitMinimum"]);
+                _minimumWait = int.Parse(ConfigurationManager.AppSettings["WaitMinimum"]);
             }
             catch (Exception)
             {
@@ -93,7 +94,7 @@ namespace CloudProcessor2
 
             try
             {
-                _waitIncrement = Convert.ToInt32(ConfigurationManager.AppSettings["WaitIncrement"]);
+                _waitIncrement = int.Parse(ConfigurationManager.AppSettings["WaitIncrement"]);
             }
             catch (Exception)
             {
@@ -115,8 +116,6 @@ namespace CloudProcessor2
                     _t.Start();
                 }
             }
-
-            _myLog.Source = "Cloud Processor 2";
         }
 
         protected override void OnStop()
@@ -235,7 +234,7 @@ namespace CloudProcessor2
                         process.Completed += process_Completed;
                         process.CompletedWithError += CompletedWithError;
                         Task.Factory.StartNew(() => process.Run(info, true));
-                        _running++;
+                        Interlocked.Increment(ref _running);
                     }
                 }
             }
@@ -248,7 +247,7 @@ namespace CloudProcessor2
 
         private void CompletedWithError(Exception ex, string message)
         {
-                _running--;
+                Interlocked.Decrement(ref _running);
             Interlocked.Increment(ref _failedMessagesCount);
             _myLog.WriteEntry(Utility.UnwindNestedExceptions(ex), EventLogEntryType.Error);
         }
@@ -256,7 +255,7 @@ namespace CloudProcessor2
         private void process_Completed()
         {
             Interlocked.Increment(ref _successfulMessagesCount);
-            _running--;
+            Interlocked.Decrement(ref _running);
         }
 
         protected override void Dispose(bool disposing)

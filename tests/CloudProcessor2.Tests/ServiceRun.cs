@@ -19,7 +19,7 @@ namespace CloudProcessor2.Tests
         private readonly StringBuilder _output = new StringBuilder();
         private Process _service;
 
-        // settings: key, value, key, value...
+        // settings: key, value, key, value...; a null value removes the setting
         public ServiceRun(params string[] settings)
         {
             foreach (string file in Directory.GetFiles(Built, "*", SearchOption.AllDirectories))
@@ -31,7 +31,8 @@ namespace CloudProcessor2.Tests
             var config = ConfigurationManager.OpenExeConfiguration(Path.Combine(_folder, "CloudProcessor2.exe"));
             for (int i = 0; i < settings.Length; i += 2)
             {
-                config.AppSettings.Settings[settings[i]].Value = settings[i + 1];
+                if (settings[i + 1] == null) config.AppSettings.Settings.Remove(settings[i]);
+                else config.AppSettings.Settings[settings[i]].Value = settings[i + 1];
             }
             config.Save();
         }

@@ -23,7 +23,8 @@ namespace CloudProcessor2.Tests
             }
             queues[0].AddMessage(new CloudQueueMessage(" ")); // the worker refuses it
 
-            var service = new ServiceRun("StorageQueueName", name);
+            // With no MaxRunningPerCore setting the service falls back to 5 threads.
+            var service = new ServiceRun("StorageQueueName", name, "MaxRunningPerCore", null);
             service.Start();
             service.WaitFor(() => texts.All(text => service.Output.Contains("ran " + text + " with"))
                                   && service.EventLog.Contains("exited with code 1")
