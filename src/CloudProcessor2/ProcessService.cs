@@ -216,7 +216,7 @@ namespace CloudProcessor2
 
             try
             {
-                var getStorageQueueMessagesApi = nChannel.Framework.v1_0.API.GetRoot(_apiUrl, nChannel.Framework.v1_0.API.Queue.Actions.CloudWorkQueue, ((nChannel.Framework.v1_0.Enums.Work_WorkStatus)nChannel.Framework.v1_0.Enums.Work_WorkStatus.Pending).GetHashCode().ToString(), _maxRunning);
+                var getStorageQueueMessagesApi = nChannel.Framework.v1_0.API.GetRoot(_apiUrl, nChannel.Framework.v1_0.API.Queue.Actions.CloudWorkQueue, nChannel.Framework.v1_0.Enums.Work_WorkStatus.Pending.GetHashCode().ToString(), _maxRunning);
                 var response = nChannel.Framework.v1_0.APIWrapper.SubmitSimple<nChannel.Framework.v1_0.Collections.Work_Queues>(getStorageQueueMessagesApi, _token, nChannel.Framework.v1_0.APIAction.Read);
                 var messages = response.GetObject<nChannel.Framework.v1_0.Collections.Work_Queues>();
 
