@@ -19,7 +19,7 @@ namespace CloudProcessor2
 
         private long _failedMessagesCount;
         private long _successfulMessagesCount;
-        private Thread _t;
+        private Thread _thread;
 
         private readonly string _assemblyCachePath = ConfigurationManager.AppSettings["CachePath"];
         private int _maximumWait = 3000;
@@ -112,8 +112,8 @@ namespace CloudProcessor2
             {
                 for (int i = 0; i < _maxRunning; i++)
                 {
-                    _t = new Thread(() => RunTasks(ConfigurationManager.AppSettings["StorageQueueName"]));
-                    _t.Start();
+                    _thread = new Thread(() => RunTasks(ConfigurationManager.AppSettings["StorageQueueName"]));
+                    _thread.Start();
                 }
             }
         }
